@@ -831,7 +831,7 @@ namespace eDeklaracjeLibrary
             string n = cert.Subject;
 
             int index = n.IndexOf("CN");
-            int index_koniec = n.IndexOf(",", index);
+            int index_koniec = index > -1 ? n.IndexOf(",", index) : -1;
 
             if (index > -1)
                 n = n.Substring(index + 3, index_koniec > -1 ? index_koniec - index - 3 : n.Length - index - 3);
