@@ -1,16 +1,17 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
 namespace eDeklaracjeLibrary.Tests
 {
     /// The certificate dialogs, answered as a user would: a timer on the caller's thread waits for the
-    /// dialog and presses one of its buttons.
+    /// dialog and acts on it.
     public class DialogTests
     {
-        /// Runs the call and presses the button that press picks once a dialog shows; gives the text of
-        /// that dialog's controls, or null when none showed.
-        static string Answer(Func<Form, IButtonControl> press, Action call)
+        /// Runs the call and lets user act on the dialog once it shows; gives the text of that dialog's
+        /// controls, or null when none showed.
+        static string Answer(Action<Form> user, Action call)
         {
             string shown = null;
             using (Timer timer = new Timer { Interval = 100 })
@@ -22,7 +23,7 @@ namespace eDeklaracjeLibrary.Tests
                     timer.Stop();
                     Form dialog = Application.OpenForms[Application.OpenForms.Count - 1];
                     shown = dialog.Text + Texts(dialog.Controls);
-                    press(dialog).PerformClick();
+                    user(dialog);
                 };
                 timer.Start();
                 call();
@@ -49,7 +50,13 @@ namespace eDeklaracjeLibrary.Tests
             string certificate = null, name = null, details = null;
             int error = 0;
             bool result = false;
-            string shown = Answer(dialog => dialog.AcceptButton, () =>
+            string shown = Answer(dialog =>
+            {
+                // The test certificate's row, since the store holds another one as well.
+                ListView list = dialog.Controls.OfType<ListView>().Single();
+                list.Items.Cast<ListViewItem>().Single(item => item.Text.Contains("CN=Jan Testowy")).Selected = true;
+                dialog.AcceptButton.PerformClick();
+            }, () =>
                 result = eDeklaracje_Class.SelectCertificate_(IntPtr.Zero, "Wybór certyfikatu", "Wybierz certyfikat do podpisu", out certificate, out name, out error, out details));
 
             Assert.True(result, details);
@@ -65,7 +72,7 @@ namespace eDeklaracjeLibrary.Tests
             string certificate = null, name = null, details = null;
             int error = 0;
             bool result = true;
-            Answer(dialog => dialog.CancelButton, () =>
+            Answer(dialog => dialog.CancelButton.PerformClick(), () =>
                 result = eDeklaracje_Class.SelectCertificate_(IntPtr.Zero, "Wybór certyfikatu", "", out certificate, out name, out error, out details));
 
             Assert.False(result);
@@ -79,14 +86,14 @@ namespace eDeklaracjeLibrary.Tests
             string details = null;
             int error = 0;
             bool result = false;
-            string shown = Answer(dialog => dialog.AcceptButton, () =>
+            string shown = Answer(dialog => dialog.AcceptButton.PerformClick(), () =>
                 result = eDeklaracje_Class.ShowCertificateDetails_(IntPtr.Zero, TestData.Certificate.Thumbprint, out error, out details));
 
             Assert.True(result, details);
             Assert.Contains(TestData.Certificate.Thumbprint, shown);
             Assert.Contains(TestData.Certificate.SerialNumber, shown);
 
-            shown = Answer(dialog => dialog.AcceptButton, () =>
+            shown = Answer(dialog => dialog.AcceptButton.PerformClick(), () =>
                 result = eDeklaracje_Class.ShowCertificateDetails_(IntPtr.Zero, "0000000000000000000000000000000000000000", out error, out details));
             Assert.False(result);
             Assert.Equal((int)eDeklaracje_Class.EnumErrorCodes.E02_NieZnalezionoCertyfikatu, error);

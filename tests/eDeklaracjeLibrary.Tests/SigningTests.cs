@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Xunit;
 using SignType = eDeklaracjeLibrary.eDeklaracje_Class.SignType;
@@ -50,6 +52,11 @@ namespace eDeklaracjeLibrary.Tests
             DateTime from, to;
             Assert.True(eDeklaracje_Class.GetCertificateName_(TestData.Certificate.Thumbprint, out name, out error, out details), details);
             Assert.Equal("Jan Testowy", name);
+
+            // A Subject without a CN comes back whole.
+            X509Certificate2 noName = TestData.Certificates.Cast<X509Certificate2>().Single(certificate => !certificate.Subject.Contains("CN="));
+            Assert.True(eDeklaracje_Class.GetCertificateName_(noName.Thumbprint, out name, out error, out details), details);
+            Assert.Equal(noName.Subject, name);
 
             Assert.True(eDeklaracje_Class.GetCertificateValidity_(TestData.Certificate.Thumbprint, out from, out to, out error, out details), details);
             Assert.Equal(TestData.Certificate.NotBefore, from);

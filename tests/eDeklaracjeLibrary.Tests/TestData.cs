@@ -8,7 +8,7 @@ using Xunit;
 
 namespace eDeklaracjeLibrary.Tests
 {
-    /// The certificate that tests/setup-certificates.sh puts into the user's personal store, and a document.
+    /// The certificates that tests/setup-certificates.sh puts into the user's personal store, and a document.
     static class TestData
     {
         public const string Document = "<?xml version=\"1.0\" encoding=\"utf-8\"?><Deklaracja><Podmiot>Firma</Podmiot><Kwota>100</Kwota></Deklaracja>";
@@ -20,7 +20,7 @@ namespace eDeklaracjeLibrary.Tests
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
         }
 
-        public static X509Certificate2 Certificate
+        public static X509Certificate2Collection Certificates
         {
             get
             {
@@ -28,13 +28,18 @@ namespace eDeklaracjeLibrary.Tests
                 store.Open(OpenFlags.ReadOnly);
                 try
                 {
-                    return store.Certificates.Find(X509FindType.FindBySubjectName, "Jan Testowy", false)[0];
+                    return new X509Certificate2Collection(store.Certificates);
                 }
                 finally
                 {
                     store.Close();
                 }
             }
+        }
+
+        public static X509Certificate2 Certificate
+        {
+            get { return Certificates.Find(X509FindType.FindBySubjectName, "Jan Testowy", false)[0]; }
         }
     }
 }
