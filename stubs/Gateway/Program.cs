@@ -68,14 +68,13 @@ namespace Gateway
                     return Response(call.LocalName, "refId", refId, 100, "Rozpoczęto przetwarzanie dokumentu");
 
                 case "requestUPO":
-                    XmlElement asked = call["refId", GateNamespace];
-                    Received found = null;
+                    string asked = call["refId", GateNamespace]?.InnerText ?? "";
+                    Received found;
                     lock (documents)
-                        if (asked != null)
-                            documents.TryGetValue(asked.InnerText, out found);
+                        documents.TryGetValue(asked, out found);
                     if (found == null)
                         return Response("requestUPO", "upo", "", 300, "Brak dokumentu");
-                    return Response("requestUPO", "upo", Upo(asked.InnerText, found), 200, "Przetwarzanie dokumentu zakończone poprawnie, pobierz UPO");
+                    return Response("requestUPO", "upo", Upo(asked, found), 200, "Przetwarzanie dokumentu zakończone poprawnie, pobierz UPO");
 
                 default:
                     throw new Exception("Unknown call " + call.LocalName);
