@@ -54,10 +54,10 @@ namespace System.Security.Cryptography.X509Certificates
             Form form = new Form { Text = title, Width = 600, Height = 360, StartPosition = FormStartPosition.CenterParent, ShowInTaskbar = false };
             FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, FlowDirection = FlowDirection.RightToLeft };
 
-            Button cancel = new Button { Text = "Anuluj", DialogResult = DialogResult.Cancel };
             Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
             if (withCancel)
             {
+                Button cancel = new Button { Text = "Anuluj", DialogResult = DialogResult.Cancel };
                 buttons.Controls.Add(cancel);
                 form.CancelButton = cancel;
             }
