@@ -1350,7 +1350,10 @@ namespace eDeklaracjeLibrary
                     settings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ProcessSchemaLocation;
                     // XmlReader.Create fetches the schema from the given URL or path at this
                     // point. Any failure to fetch or parse it is reported as E08.
-                    settings.Schemas.Add(null, XmlReader.Create(p_SchemaUrl));
+                    using (XmlReader schemaReader = XmlReader.Create(p_SchemaUrl))
+                    {
+                        settings.Schemas.Add(null, schemaReader);
+                    }
                 }
                 catch (Exception ex)
                 {
