@@ -82,7 +82,7 @@ namespace eDeklaracjeLibrary
             string p_Certificate,                               // Certyfikat do podpisu
             out string p_SignedDocument_B64,                    // Podpisany dokument w formacie Base64
             out int p_Error,                                    // Kod błędu
-            out string p_ErrorDetails);                         // Szczegó³y b³êdu
+            out string p_ErrorDetails);                         // Szczegóły błędu
         /// <summary>
         /// p_hwndParent is the owner window for the selection dialog. On success the chosen
         /// certificate and its display name come back through the out parameters.
@@ -102,7 +102,7 @@ namespace eDeklaracjeLibrary
             string p_Certificate,
             out string p_CertificateName,                       // Nazwa certyfikatu
             out int p_Error,                                    // Kod błędu
-            out string p_ErrorDetails);                         // Szczegó³y b³êdu
+            out string p_ErrorDetails);                         // Szczegóły błędu
         /// <summary>
         /// This takes the same certificate string as SignDocument and shows it in a window owned by
         /// p_hwndParent.
@@ -134,7 +134,7 @@ namespace eDeklaracjeLibrary
             string p_SchemaUrl,                                 // Adres schematu
             string p_Document_B64,                              // Dokument przekazany w formacie Base64
             out int p_Error,                                    // Kod błędu
-            out string p_ErrorDetails                           // Szczegó³y b³êdu
+            out string p_ErrorDetails                           // Szczegóły błędu
         );
         /// Numer wersji dll
         [DispId(400)]
