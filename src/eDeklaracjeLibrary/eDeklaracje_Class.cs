@@ -91,21 +91,21 @@ namespace eDeklaracjeLibrary
 
             bool result = true;
 
-            bool pozycject = false;
-            string[] mojedane = cert.Subject.Split(',');
-            for (int j = 0; j < mojedane.Length; j++)
+            bool found = false;
+            string[] subjectParts = cert.Subject.Split(',');
+            for (int j = 0; j < subjectParts.Length; j++)
             {
-                pozycject = false;
-                string[] session = m_SSLData.Split(',');
-                for (int i = 0; i < session.Length; i++)
+                found = false;
+                string[] expectedParts = m_SSLData.Split(',');
+                for (int i = 0; i < expectedParts.Length; i++)
                 {
-                    if (session[i].Trim().Equals(mojedane[j].Trim()))
+                    if (expectedParts[i].Trim().Equals(subjectParts[j].Trim()))
                     {
-                        pozycject = true;
+                        found = true;
                         break;
                     }
                 }
-                if (!pozycject)
+                if (!found)
                     result = false;
             }
 
