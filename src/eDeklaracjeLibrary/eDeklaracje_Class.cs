@@ -81,7 +81,7 @@ namespace eDeklaracjeLibrary
         /// case the policy errors are not consulted. Example: with m_SSLData "CN=a, O=b, C=c", a
         /// Subject "CN=a, O=b" passes and "CN=a, O=x" fails.
         /// </summary>
-        bool TrustAllCertificatesCallback(Object sender, X509Certificate cert, X509Chain chain, System.Net.Security.SslPolicyErrors errors)
+        bool ValidateServerCertificateCallback(Object sender, X509Certificate cert, X509Chain chain, System.Net.Security.SslPolicyErrors errors)
         {
             // The subject of the last server seen is kept, even when the check then fails.
             m_LastServerSSLData = cert.Subject;
@@ -872,11 +872,11 @@ namespace eDeklaracjeLibrary
                         throw new Exception("Unknown SignType algorithm");
                 }
 
-                #region TrustAllCertificates
+                #region ServerCertificateValidation
                 // This sets a process-wide static callback that points at this instance. It
                 // therefore affects every HTTPS request in the process, and whichever instance
                 // last made a call supplies the m_SSLData used for the check.
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(TrustAllCertificatesCallback);
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificateCallback);
                 #endregion
 
                 eDeklaracje.GateService serwis = new eDeklaracje.GateService(p_Url);
@@ -939,8 +939,8 @@ namespace eDeklaracjeLibrary
                 // which is still sent.
                 byte[] attachment = System.Convert.FromBase64String(p_Attachment_B64);
 
-                #region TrustAllCertificates
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(TrustAllCertificatesCallback);
+                #region ServerCertificateValidation
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificateCallback);
                 #endregion
 
                 eDeklaracje.GateService serwis = new eDeklaracje.GateService(p_Url);
@@ -992,8 +992,8 @@ namespace eDeklaracjeLibrary
             {
                 byte[] data = System.Convert.FromBase64String(p_Document_B64);
 
-                #region TrustAllCertificates
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(TrustAllCertificatesCallback);
+                #region ServerCertificateValidation
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificateCallback);
                 #endregion
 
                 eDeklaracje.GateService serwis = new eDeklaracje.GateService(p_Url);
@@ -1040,8 +1040,8 @@ namespace eDeklaracjeLibrary
             #region -- Method Body --
             try
             {
-                #region TrustAllCertificates
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(TrustAllCertificatesCallback);
+                #region ServerCertificateValidation
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificateCallback);
                 #endregion
 
                 eDeklaracje.GateService serwis = new eDeklaracje.GateService(p_Url);
