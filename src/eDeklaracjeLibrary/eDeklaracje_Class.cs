@@ -236,7 +236,7 @@ namespace eDeklaracjeLibrary
             #region Certificate Informations
             KeyInfoX509Data certificateInfoX509Data = new KeyInfoX509Data();
 
-            X509IssuerSerial x509IssuerSerial = new X509IssuerSerial(); ;
+            X509IssuerSerial x509IssuerSerial = new X509IssuerSerial();
             x509IssuerSerial.IssuerName = p_Certificate.IssuerName.Name;
             x509IssuerSerial.SerialNumber = p_Certificate.SerialNumber;
 
@@ -515,14 +515,14 @@ namespace eDeklaracjeLibrary
             // The enveloped-signature transform removes the ds:Signature from the digest of the
             // whole document (Uri ""). Without it, appending the signature into the root
             // afterwards would break the digest.
-            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform()); ;
+            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             Signature.AddReference(reference);
             #endregion
 
             #region Certyfikat Informacje
             KeyInfoX509Data certifInfo = new KeyInfoX509Data();
 
-            X509IssuerSerial x509IssuerSerial = new X509IssuerSerial(); ;
+            X509IssuerSerial x509IssuerSerial = new X509IssuerSerial();
             x509IssuerSerial.IssuerName = p_Certificate.IssuerName.Name;
             x509IssuerSerial.SerialNumber = p_Certificate.SerialNumber;
 
@@ -680,14 +680,14 @@ namespace eDeklaracjeLibrary
 
             Reference reference = new Reference();
             reference.Uri = "";
-            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform()); ;
+            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             Signature.AddReference(reference);
             #endregion
 
             #region Certyfikat Informacje
             KeyInfoX509Data certifInfo = new KeyInfoX509Data();
 
-            X509IssuerSerial x509IssuerSerial = new X509IssuerSerial(); ;
+            X509IssuerSerial x509IssuerSerial = new X509IssuerSerial();
             x509IssuerSerial.IssuerName = p_Certificate.IssuerName.Name;
             x509IssuerSerial.SerialNumber = p_Certificate.SerialNumber;
 
