@@ -502,13 +502,13 @@ namespace eDeklaracjeLibrary
             keyInfo.AddClause(certificateInfoX509);
             //--------------------------------
 
-            SignedXml Signature = new SignedXml(doc);
+            SignedXml signedXml = new SignedXml(doc);
 
-            Signature.SigningKey = p_Certificate.PrivateKey;
+            signedXml.SigningKey = p_Certificate.PrivateKey;
             // Inclusive C14N without comments. The signed bytes depend on this choice, so
             // verifiers must apply the same method.
-            Signature.SignedInfo.CanonicalizationMethod = System.Security.Cryptography.Xml.SignedXml.XmlDsigCanonicalizationUrl;
-            Signature.KeyInfo = keyInfo;
+            signedXml.SignedInfo.CanonicalizationMethod = System.Security.Cryptography.Xml.SignedXml.XmlDsigCanonicalizationUrl;
+            signedXml.KeyInfo = keyInfo;
 
             Reference reference = new Reference();
             reference.Uri = "";
@@ -516,7 +516,7 @@ namespace eDeklaracjeLibrary
             // whole document (Uri ""). Without it, appending the signature into the root
             // afterwards would break the digest.
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
-            Signature.AddReference(reference);
+            signedXml.AddReference(reference);
             #endregion
 
             #region Certyfikat Informacje
@@ -606,22 +606,22 @@ namespace eDeklaracjeLibrary
             dataObject.Data = qualifyingPropertiesObject.ChildNodes;
             dataObject.Id = "QualifyingProperties1";
 
-            Signature.AddObject(dataObject);
+            signedXml.AddObject(dataObject);
 
             Reference signedPropertiesReference = new Reference();
             // This reference covers the whole ds:Object with Id "QualifyingProperties1" and not
             // the SignedProperties Id. The signing time and certificate digest are still
             // protected, because they sit inside that object.
             signedPropertiesReference.Uri = "#QualifyingProperties1";
-            Signature.AddReference(signedPropertiesReference);
+            signedXml.AddReference(signedPropertiesReference);
 
             #region Sklejanie dokumentów - Element xmlns:ds="http://www.w3.org/2000/09/xmldsig#"
 
             // ComputeSignature must run after every object and reference has been added. Anything
             // added later is not covered by SignatureValue.
-            Signature.ComputeSignature();
+            signedXml.ComputeSignature();
 
-            XmlElement e = Signature.GetXml();
+            XmlElement e = signedXml.GetXml();
 
             // The signature is appended as the last child of the document's root. This matches the
             // enveloped-signature transform on the "" reference.
@@ -672,16 +672,16 @@ namespace eDeklaracjeLibrary
             keyInfo.AddClause(certificateInfoX509);
             //--------------------------------
 
-            SignedXml Signature = new SignedXml(doc);
+            SignedXml signedXml = new SignedXml(doc);
 
-            Signature.SigningKey = p_Certificate.PrivateKey;
-            Signature.SignedInfo.CanonicalizationMethod = System.Security.Cryptography.Xml.SignedXml.XmlDsigCanonicalizationUrl;
-            Signature.KeyInfo = keyInfo;
+            signedXml.SigningKey = p_Certificate.PrivateKey;
+            signedXml.SignedInfo.CanonicalizationMethod = System.Security.Cryptography.Xml.SignedXml.XmlDsigCanonicalizationUrl;
+            signedXml.KeyInfo = keyInfo;
 
             Reference reference = new Reference();
             reference.Uri = "";
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
-            Signature.AddReference(reference);
+            signedXml.AddReference(reference);
             #endregion
 
             #region Certyfikat Informacje
@@ -767,17 +767,17 @@ namespace eDeklaracjeLibrary
             dataObject.Data = qualifyingPropertiesObject.ChildNodes;
             dataObject.Id = "QualifyingProperties1";
 
-            Signature.AddObject(dataObject);
+            signedXml.AddObject(dataObject);
 
             Reference signedPropertiesReference = new Reference();
             signedPropertiesReference.Uri = "#QualifyingProperties1";
-            Signature.AddReference(signedPropertiesReference);
+            signedXml.AddReference(signedPropertiesReference);
 
             #region Sklejanie dokumentów - Element xmlns:ds="http://www.w3.org/2000/09/xmldsig#"
 
-            Signature.ComputeSignature();
+            signedXml.ComputeSignature();
 
-            XmlElement e = Signature.GetXml();
+            XmlElement e = signedXml.GetXml();
 
             doc.DocumentElement.AppendChild(doc.ImportNode(e, true));
             return doc.OuterXml;
