@@ -300,7 +300,7 @@ namespace eDeklaracjeLibrary
             #endregion
 
             //Umieszczanie w ds:Signature
-            #region qualifyingPropertiesObject & DocumentObject
+            #region qualifyingPropertiesObject & documentObject
 
             //qualifyingPropertiesObject
             XmlElement qualifyingPropertiesObject = xmlSigned.CreateElement("ds", "Object", NamespaceDsig);
@@ -310,11 +310,11 @@ namespace eDeklaracjeLibrary
             //Document
             XmlElement xmlData = (XmlElement)xmlSigned.ImportNode(doc.DocumentElement, true);
 
-            XmlElement DocumentObject = xmlSigned.CreateElement("ds", "Object", NamespaceDsig);
-            DocumentObject.SetAttribute("Id", "Dokument");
-            DocumentObject.AppendChild(xmlData);
+            XmlElement documentObject = xmlSigned.CreateElement("ds", "Object", NamespaceDsig);
+            documentObject.SetAttribute("Id", "Dokument");
+            documentObject.AppendChild(xmlData);
 
-            signatureElement.AppendChild(DocumentObject);
+            signatureElement.AppendChild(documentObject);
             #endregion
 
             KeyInfo keyInfo = new KeyInfo();
@@ -366,7 +366,7 @@ namespace eDeklaracjeLibrary
             // schema expects. Moving only the SignedXml children would leave the objects in front
             // of SignedInfo.
             signatureElement.RemoveChild(qualifyingPropertiesObject);
-            signatureElement.RemoveChild(DocumentObject);
+            signatureElement.RemoveChild(documentObject);
 
             // ChildNodes is a live list, so removing from it while it is being enumerated would
             // skip nodes. The nodes are copied into a separate list first and moved afterwards.
@@ -386,7 +386,7 @@ namespace eDeklaracjeLibrary
             }
 
             signatureElement.AppendChild(qualifyingPropertiesObject);
-            signatureElement.AppendChild(DocumentObject);
+            signatureElement.AppendChild(documentObject);
             #endregion
 
             return xmlSigned.OuterXml;
