@@ -1363,9 +1363,9 @@ namespace eDeklaracjeLibrary
                     throw new Exception(ex.Message);
                 }
 
-                using (XmlReader XR = XmlReader.Create(new MemoryStream(System.Convert.FromBase64String(p_Document_B64)), settings))
+                using (XmlReader documentReader = XmlReader.Create(new MemoryStream(System.Convert.FromBase64String(p_Document_B64)), settings))
                 {
-                    while (XR.Read()) ;
+                    while (documentReader.Read()) ;
                 }
 
                 if (m_XMLValidatingErrors > 0)
